@@ -199,7 +199,7 @@ namespace AldaTo
                 srPtr = Marshal.AllocHGlobal(readersState.Length*structPtrSize);
 
                 // auxiliary index
-                int auxSrPtr = (int)srPtr;
+                long auxSrPtr = (long)srPtr;
 
                 // introduce struct with reader status
                 for (int i = 0; i < readersLen; i++)
@@ -229,7 +229,7 @@ namespace AldaTo
                 }
 
                 // read struct memory and write in reader state
-                auxSrPtr = (int)srPtr;
+                auxSrPtr = (long)srPtr;
                 // Copies the service's updated fields back into the caller's array. This is how
                 // dwEventState and the ATR reach the caller.
                 for (int i = 0; i < readersLen; i++)

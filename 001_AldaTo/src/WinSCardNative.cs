@@ -16,6 +16,16 @@ namespace AldaTo
         internal const uint SCARD_AUTOALLOCATE= unchecked((uint)(-1));  // Do not use this one, use Marshal to allocate memory
 
         /// <summary>
+        /// Active protocol T=0, as PROTOCOL.T0
+        /// </summary>
+        internal const uint SCARD_PROTOCOL_T0 = 1;
+
+        /// <summary>
+        /// Active protocol T=1, as PROTOCOL.T1
+        /// </summary>
+        internal const uint SCARD_PROTOCOL_T1 = 2;
+
+        /// <summary>
         /// Used only to get a module handle, so the exported PCI structures below can be looked up
         /// by name.
         /// </summary>

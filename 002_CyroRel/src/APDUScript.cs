@@ -116,9 +116,9 @@ namespace CyroRel
 
 				if (list.Count>0)
 				{
-					int pos1= fileName.LastIndexOf('\\')+1;
+					int pos1= fileName.LastIndexOfAny(new char[] {'\\', '/'})+1;
 					int pos2= fileName.LastIndexOf('.');
-					// The name is the text between the last backslash and the last dot:
+					// The name is the text between the last backslash (or slash) and the last dot:
 					// "C:\\s\\test.apdu" gives pos1 3, pos2 7, name "test". A path with no dot, or
 					// a dot only before the last backslash, makes the length negative and
 					// Substring throws.
