@@ -10,9 +10,7 @@ namespace Tests
     {
         private static string WriteScript(string name, string text)
         {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(dir);
-            string path = Path.Combine(dir, name);
+            string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
             File.WriteAllText(path, text);
             return path;
         }

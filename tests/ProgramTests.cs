@@ -28,7 +28,7 @@ namespace Tests
         public void RunsScriptAgainstCardAfterChoosingAntenna()
         {
             StandIn.Settings(".cyvira", "1.2\nCY0000000001\n", "Reader A", "3B00 BACK", "Reader B", "");
-            string script = Path.Combine(Path.GetTempPath(), "script.apdu");
+            string script = Path.Combine(Directory.CreateTempSubdirectory().FullName, "script.apdu");
             File.WriteAllText(script, "# select\n00A4040002A0A1\nA0A19000\n00B0000004\nXXXX\n");
 
             Assert.Equal(0, Run(out string output, script));
