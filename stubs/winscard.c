@@ -249,6 +249,7 @@ int32_t SCardListReaders(uint32_t hContext, const char *mszGroups, char *mszRead
     struct dirent *entry;
     DIR *dir;
     FILE *f;
+    const char *folder = getenv("SCARD_STUB_DIR");
     int32_t rc = SCARD_S_SUCCESS;
 
     if (pcchReaders == NULL)
@@ -256,7 +257,7 @@ int32_t SCardListReaders(uint32_t hContext, const char *mszGroups, char *mszRead
     pthread_mutex_lock(&stub_lock);
     if (find_context(hContext) < 0)
         rc = SCARD_E_INVALID_HANDLE;
-    else if (getenv("SCARD_STUB_DIR") != NULL && (dir = opendir(getenv("SCARD_STUB_DIR"))) != NULL)
+    else if (folder != NULL && (dir = opendir(folder)) != NULL)
     {
         while ((entry = readdir(dir)) != NULL)
             if (entry->d_name[0] != '.' && (n = strlen(entry->d_name)) < MAX_NAME && len + n + 2 <= sizeof list
