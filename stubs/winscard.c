@@ -1,5 +1,6 @@
 /* Stand-in for the Windows PC/SC service (WinScard.dll): the functions and PCI structures that
-   WinSCardNative imports, with its argument types (32-bit handles, counts and results).
+   WinSCardNative imports, with the Windows argument types (pointer-sized SCARDCONTEXT and
+   SCARDHANDLE, 32-bit counts and results).
    Each regular file of the folder $SCARD_STUB_DIR, read at every call, is a reader named as the
    file (ASCII names). It holds the ATR of its card in hex, empty for an empty reader, and may name
    the Cyvira antenna the card lies on (FRONT or BACK). The card answers a command with its data
@@ -47,6 +48,9 @@
 #define MAX_NAME    256
 #define MAX_HANDLES 64
 
+typedef uintptr_t SCARDCONTEXT;
+typedef uintptr_t SCARDHANDLE;
+
 typedef struct
 {
     uint32_t dwProtocol;
@@ -70,12 +74,15 @@ const SCARD_IO_REQUEST g_rgSCardRawPci = { SCARD_PROTOCOL_RAW, sizeof(SCARD_IO_R
 
 pthread_mutex_t stub_lock = PTHREAD_MUTEX_INITIALIZER;
 
-/* A handle of zero is a free slot; handles are never given twice. */
-static uint32_t m_nextHandle = 0x100;
-static struct { uint32_t handle; int cancelled; } m_contexts[MAX_HANDLES];
+/* A handle of zero is a free slot; handles are never given twice. They use the upper half of
+   the pointer's width, as the service's may, so a handle cut to 32 bits is not found. */
+static SCARDHANDLE m_nextHandle = (SCARDHANDLE)0x100 << (sizeof(SCARDHANDLE) * 4);
+static struct { SCARDCONTEXT handle; int cancelled; } m_contexts[MAX_HANDLES];
 static struct card
 {
-    uint32_t handle, context, share, protocol;
+    SCARDHANDLE handle;
+    SCARDCONTEXT context;
+    uint32_t share, protocol;
     int transaction;
     char reader[MAX_NAME];
 } m_cards[MAX_HANDLES];
@@ -118,7 +125,7 @@ static int read_reader(const char *name, unsigned char *atr)
     return cyvira_reaches(antenna) ? len : 0;
 }
 
-static int find_context(uint32_t hContext)
+static int find_context(SCARDCONTEXT hContext)
 {
     for (int i = 0; hContext != 0 && i < MAX_HANDLES; i++)
         if (m_contexts[i].handle == hContext)
@@ -126,7 +133,7 @@ static int find_context(uint32_t hContext)
     return -1;
 }
 
-static struct card *find_card(uint32_t hCard)
+static struct card *find_card(SCARDHANDLE hCard)
 {
     for (int i = 0; hCard != 0 && i < MAX_HANDLES; i++)
         if (m_cards[i].handle == hCard)
@@ -135,7 +142,7 @@ static struct card *find_card(uint32_t hCard)
 }
 
 /* Whether a connection in SHARE mode to READER clashes with another handle than EXCEPT. */
-static int sharing_violation(const char *reader, uint32_t share, uint32_t except)
+static int sharing_violation(const char *reader, uint32_t share, SCARDHANDLE except)
 {
     for (int i = 0; i < MAX_HANDLES; i++)
         if (m_cards[i].handle != 0 && m_cards[i].handle != except && strcmp(m_cards[i].reader, reader) == 0
@@ -165,7 +172,7 @@ static uint32_t choose_protocol(uint32_t preferred)
 
 /* Checks the share mode, the card and the handles other than EXCEPT for a connection to READER,
    and gives the active protocol. */
-static int32_t check_connect(const char *reader, uint32_t share, uint32_t preferred, uint32_t except,
+static int32_t check_connect(const char *reader, uint32_t share, uint32_t preferred, SCARDHANDLE except,
                              uint32_t *protocol)
 {
     unsigned char atr[MAX_ATR];
@@ -185,7 +192,7 @@ static int32_t check_connect(const char *reader, uint32_t share, uint32_t prefer
     return SCARD_S_SUCCESS;
 }
 
-int32_t SCardEstablishContext(uint32_t dwScope, void *pvReserved1, void *pvReserved2, uint32_t *phContext)
+int32_t SCardEstablishContext(uint32_t dwScope, void *pvReserved1, void *pvReserved2, SCARDCONTEXT *phContext)
 {
     int32_t rc = SCARD_E_NO_MEMORY;
 
@@ -207,7 +214,7 @@ int32_t SCardEstablishContext(uint32_t dwScope, void *pvReserved1, void *pvReser
 }
 
 /* Releasing a context also closes the card handles made in it. */
-int32_t SCardReleaseContext(uint32_t hContext)
+int32_t SCardReleaseContext(SCARDCONTEXT hContext)
 {
     int i;
 
@@ -223,7 +230,7 @@ int32_t SCardReleaseContext(uint32_t hContext)
     return i < 0 ? SCARD_E_INVALID_HANDLE : SCARD_S_SUCCESS;
 }
 
-int32_t SCardCancel(uint32_t hContext)
+int32_t SCardCancel(SCARDCONTEXT hContext)
 {
     int i;
 
@@ -234,14 +241,14 @@ int32_t SCardCancel(uint32_t hContext)
     return i < 0 ? SCARD_E_INVALID_HANDLE : SCARD_S_SUCCESS;
 }
 
-int32_t SCardFreeMemory(uint32_t hContext, void *pvMem)
+int32_t SCardFreeMemory(SCARDCONTEXT hContext, void *pvMem)
 {
     free(pvMem);
     return SCARD_S_SUCCESS;
 }
 
 /* Writes the readers as an 8-bit multi-string; a null buffer asks only for its length. */
-int32_t SCardListReaders(uint32_t hContext, const char *mszGroups, char *mszReaders, uint32_t *pcchReaders)
+int32_t SCardListReaders(SCARDCONTEXT hContext, const char *mszGroups, char *mszReaders, uint32_t *pcchReaders)
 {
     char list[4096];
     uint32_t len = 0;
@@ -283,8 +290,8 @@ int32_t SCardListReaders(uint32_t hContext, const char *mszGroups, char *mszRead
     return rc;
 }
 
-int32_t SCardConnect(uint32_t hContext, const char *szReader, uint32_t dwShareMode, uint32_t dwPreferredProtocols,
-                     uint32_t *phCard, uint32_t *pdwActiveProtocol)
+int32_t SCardConnect(SCARDCONTEXT hContext, const char *szReader, uint32_t dwShareMode, uint32_t dwPreferredProtocols,
+                     SCARDHANDLE *phCard, uint32_t *pdwActiveProtocol)
 {
     uint32_t protocol = 0;
     int32_t rc;
@@ -317,7 +324,7 @@ int32_t SCardConnect(uint32_t hContext, const char *szReader, uint32_t dwShareMo
     return rc;
 }
 
-int32_t SCardReconnect(uint32_t hCard, uint32_t dwShareMode, uint32_t dwPreferredProtocols,
+int32_t SCardReconnect(SCARDHANDLE hCard, uint32_t dwShareMode, uint32_t dwPreferredProtocols,
                        uint32_t dwInitialization, uint32_t *pdwActiveProtocol)
 {
     struct card *card;
@@ -340,7 +347,7 @@ int32_t SCardReconnect(uint32_t hCard, uint32_t dwShareMode, uint32_t dwPreferre
     return rc;
 }
 
-int32_t SCardDisconnect(uint32_t hCard, uint32_t dwDisposition)
+int32_t SCardDisconnect(SCARDHANDLE hCard, uint32_t dwDisposition)
 {
     struct card *card;
 
@@ -355,7 +362,7 @@ int32_t SCardDisconnect(uint32_t hCard, uint32_t dwDisposition)
 
 /* Gives the reader name as a UTF-16 multi-string, allocated here when *pcchReaderLen is
    SCARD_AUTOALLOCATE (SCardFreeMemory frees it), and the state, protocol and ATR of the card. */
-int32_t SCardStatus(uint32_t hCard, void *mszReaderNames, uint32_t *pcchReaderLen, uint32_t *pdwState,
+int32_t SCardStatus(SCARDHANDLE hCard, void *mszReaderNames, uint32_t *pcchReaderLen, uint32_t *pdwState,
                     uint32_t *pdwProtocol, unsigned char *pbAtr, uint32_t *pcbAtrLen)
 {
     unsigned char atr[MAX_ATR];
@@ -399,7 +406,7 @@ int32_t SCardStatus(uint32_t hCard, void *mszReaderNames, uint32_t *pcchReaderLe
 }
 
 /* The PCI given must be that of the connection's protocol. */
-int32_t SCardTransmit(uint32_t hCard, const SCARD_IO_REQUEST *pioSendPci, const unsigned char *pbSendBuffer,
+int32_t SCardTransmit(SCARDHANDLE hCard, const SCARD_IO_REQUEST *pioSendPci, const unsigned char *pbSendBuffer,
                       uint32_t cbSendLength, SCARD_IO_REQUEST *pioRecvPci, unsigned char *pbRecvBuffer,
                       uint32_t *pcbRecvLength)
 {
@@ -435,7 +442,7 @@ int32_t SCardTransmit(uint32_t hCard, const SCARD_IO_REQUEST *pioSendPci, const 
 }
 
 /* The reader echoes the input; a null output buffer takes nothing back. */
-int32_t SCardControl(uint32_t hCard, uint32_t dwControlCode, const void *lpInBuffer, uint32_t nInBufferSize,
+int32_t SCardControl(SCARDHANDLE hCard, uint32_t dwControlCode, const void *lpInBuffer, uint32_t nInBufferSize,
                      void *lpOutBuffer, uint32_t nOutBufferSize, uint32_t *lpBytesReturned)
 {
     uint32_t len = lpOutBuffer == NULL ? 0 : nInBufferSize;
@@ -457,7 +464,7 @@ int32_t SCardControl(uint32_t hCard, uint32_t dwControlCode, const void *lpInBuf
     return rc;
 }
 
-int32_t SCardBeginTransaction(uint32_t hCard)
+int32_t SCardBeginTransaction(SCARDHANDLE hCard)
 {
     struct card *card;
     int32_t rc = SCARD_S_SUCCESS;
@@ -473,7 +480,7 @@ int32_t SCardBeginTransaction(uint32_t hCard)
     return rc;
 }
 
-int32_t SCardEndTransaction(uint32_t hCard, uint32_t dwDisposition)
+int32_t SCardEndTransaction(SCARDHANDLE hCard, uint32_t dwDisposition)
 {
     struct card *card;
     int32_t rc = SCARD_S_SUCCESS;
@@ -493,7 +500,7 @@ int32_t SCardEndTransaction(uint32_t hCard, uint32_t dwDisposition)
 
 /* Fills each reader's event state and returns at once when one differs from its current state;
    else looks again every 20 ms until the timeout or an SCardCancel on the context. */
-int32_t SCardGetStatusChange(uint32_t hContext, uint32_t dwTimeout, SCARD_READERSTATE *rgReaderStates, uint32_t cReaders)
+int32_t SCardGetStatusChange(SCARDCONTEXT hContext, uint32_t dwTimeout, SCARD_READERSTATE *rgReaderStates, uint32_t cReaders)
 {
     char name[MAX_NAME];
     unsigned char atr[MAX_ATR];

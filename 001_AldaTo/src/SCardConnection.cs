@@ -9,8 +9,8 @@ namespace AldaTo
     /// </summary>
     public class SCardConnection : ISCardConnection
     {
-        private uint m_hContext;
-        private uint m_hCard;
+        private IntPtr m_hContext;
+        private IntPtr m_hCard;
         private int m_nLastError = 0;
         /// <summary>
         /// Transmit picks its protocol control information from this value, so it must be refreshed
@@ -20,7 +20,7 @@ namespace AldaTo
         private bool m_connected;
         private string m_reader = "";
 
-        public SCardConnection(uint hContext, string reader)
+        public SCardConnection(IntPtr hContext, string reader)
         {
             m_hContext = hContext;
             m_reader = reader;
@@ -45,7 +45,7 @@ namespace AldaTo
                     throw new SCardException((long)m_nLastError);
                 }
 
-                m_hCard = (uint)Marshal.ReadInt32(phCard);
+                m_hCard = Marshal.ReadIntPtr(phCard);
                 m_nProtocol = (uint)Marshal.ReadInt32(pdwActiveProtocol);
                 // i.e. Status = Connected
                 m_connected = true;

@@ -12,7 +12,7 @@ namespace AldaTo
         /// <summary>
         /// Zero means no context is held. ReleaseContext uses this to skip the native call.
         /// </summary>
-        private uint m_hContext; // Handle of context
+        private IntPtr m_hContext; // Handle of context
         /// <summary>
         /// Kept as int because the native calls return int. It is widened to long when passed to
         /// SCardException so it matches the constants.
@@ -51,7 +51,7 @@ namespace AldaTo
                     throw new SCardException("SCardEstablishContext error: " + m_nLastError, m_nLastError);
                 }
                 // Read pointer to m_hContext
-                m_hContext = (uint)Marshal.ReadInt32(hContextPtr);
+                m_hContext = Marshal.ReadIntPtr(hContextPtr);
             }catch
             {
                 // Rethrows unchanged. The only purpose of the try is the finally that frees the

@@ -47,7 +47,7 @@ namespace AldaTo
         /// <param name="pcchReaders">Length of array of readers</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardListReaders")]
-        internal static extern int _SCardListReaders(uint hContext, IntPtr nNotUsed1, IntPtr mszReaders, ref uint pcchReaders);
+        internal static extern int _SCardListReaders(IntPtr hContext, IntPtr nNotUsed1, IntPtr mszReaders, ref uint pcchReaders);
 
         /// <summary>
         /// Function to stablish new context of SCard Manager
@@ -66,7 +66,7 @@ namespace AldaTo
         /// <param name="hContext">Context of smart card manager</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardReleaseContext")]
-        internal static extern int _SCardReleaseContext(uint hContext);
+        internal static extern int _SCardReleaseContext(IntPtr hContext);
 
         /// <summary>
         /// Function to cancel all actions on the smart card
@@ -74,7 +74,7 @@ namespace AldaTo
         /// <param name="hContext">Context of smart card manager</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardCancel")]
-        internal static extern int _SCardCancel(uint hContext);
+        internal static extern int _SCardCancel(IntPtr hContext);
 
         /// <summary>
         /// Function to free memory from smart card
@@ -83,7 +83,7 @@ namespace AldaTo
         /// <param name="pvMem">Pointer of memory to free</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardFreeMemory")]
-        internal static extern int _SCardFreeMemory(uint hContext, IntPtr pvMem);
+        internal static extern int _SCardFreeMemory(IntPtr hContext, IntPtr pvMem);
 
         /// <summary>
         /// Function to create a connection between the computer and smart card reader
@@ -96,7 +96,7 @@ namespace AldaTo
         /// <param name="pdwActiveProtocol">Return active protocol</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardConnect", CharSet = CharSet.Auto)]
-        internal static extern int _SCardConnect(uint hContext, string szReader, uint dwShareMode, uint dwPreferredProtocols, IntPtr phCard, IntPtr pdwActiveProtocol);
+        internal static extern int _SCardConnect(IntPtr hContext, string szReader, uint dwShareMode, uint dwPreferredProtocols, IntPtr phCard, IntPtr pdwActiveProtocol);
 
         /// <summary>
         /// Function to close connection between application and card
@@ -105,7 +105,7 @@ namespace AldaTo
         /// <param name="dwDisposition">Action on the smart card disconnect from get control of the card</param>
         /// <returns></returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardDisconnect")]
-        internal static extern int _SCardDisconnect(uint hCard, uint dwDisposition);
+        internal static extern int _SCardDisconnect(IntPtr hCard, uint dwDisposition);
 
         /// <summary>
         /// Function to reconnect card
@@ -117,7 +117,7 @@ namespace AldaTo
         /// <param name="pdwActiveProtocol">Return active protocol</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardReconnect")]
-        internal static extern int _SCardReconnect(uint hCard, uint dwShareMode, uint dwPreferredProtocols, uint dwInitialization, IntPtr pdwActiveProtocol);
+        internal static extern int _SCardReconnect(IntPtr hCard, uint dwShareMode, uint dwPreferredProtocols, uint dwInitialization, IntPtr pdwActiveProtocol);
 
         /// <summary>
         /// Function to get information about the connection and smart card
@@ -131,7 +131,7 @@ namespace AldaTo
         /// <param name="pbcAtrLen">Return ATR length</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardStatus")]
-        internal static extern int _SCardStatus(uint hCard, out IntPtr mszReaders, ref uint pcchReaderLen, out uint pdwState,  
+        internal static extern int _SCardStatus(IntPtr hCard, out IntPtr mszReaders, ref uint pcchReaderLen, out uint pdwState,  
             out uint pdwProtocol, byte[] pbAtr, out uint pbcAtrLen);
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace AldaTo
         /// <param name="pcbRecvLength">Receive buffer length</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardTransmit")]
-        internal static extern int _SCardTransmit(uint hCard, IntPtr pioSendPci, byte[] pbSendBuffer, uint cbSendLength, IntPtr pioRecvPci, 
+        internal static extern int _SCardTransmit(IntPtr hCard, IntPtr pioSendPci, byte[] pbSendBuffer, uint cbSendLength, IntPtr pioRecvPci, 
             byte[] pbRecvBuffer, ref uint pcbRecvLength);
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace AldaTo
         /// <param name="hCard">Handle of card connection</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardBeginTransaction")]
-        internal static extern int _SCardBeginTransaction(uint hCard);
+        internal static extern int _SCardBeginTransaction(IntPtr hCard);
 
         /// <summary>
         /// Function to end a transaction
@@ -164,7 +164,7 @@ namespace AldaTo
         /// <param name="dwDisposition">Action on the smart card</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardEndTransaction")]
-        internal static extern int _SCardEndTransaction(uint hCard, uint dwDisposition);
+        internal static extern int _SCardEndTransaction(IntPtr hCard, uint dwDisposition);
 
         /// <summary>
         /// Call with the hCard all data from buffer
@@ -178,7 +178,7 @@ namespace AldaTo
         /// <param name="lpBytesReturned">The number of bytes returned</param>
         /// <returns>0 successful</returns>
         [DllImport("WinScard.dll", EntryPoint = "SCardControl")]
-        internal static extern int _SCardControl(uint hCard, uint dwControlCode,
+        internal static extern int _SCardControl(IntPtr hCard, uint dwControlCode,
             byte[] lpInBuffer, uint nInBufferSize, IntPtr lpOutBuffer, uint nOutBufferSize, out uint lpBytesReturned);
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace AldaTo
         /// <param name="cReaders">Array Size of rgReaderState</param>
         /// <returns>0 successful. SCARD_E_TIMEOUT if timeout is exceeded</returns>
         [DllImport("winscard.dll", EntryPoint = "SCardGetStatusChange", CharSet=CharSet.Auto)]
-        internal static extern int _SCardGetStatusChange(uint hContext, uint dwTimeout, IntPtr rgReaderState, uint cReaders);
+        internal static extern int _SCardGetStatusChange(IntPtr hContext, uint dwTimeout, IntPtr rgReaderState, uint cReaders);
 
         // ************************************************************Variables from winscard.dll ********************************
         // Config the dll to get the variables exported by "dllimport".
