@@ -11,8 +11,9 @@ namespace AldaTo
     public  class CyviraRDRAntennaSelect
     {
         /// <summary>
-        /// Cached 128-byte copy of the reader's dynamic RF parameters. Only bytes from offset 3 on
-        /// are overwritten, so the leading bytes keep the values first read from the reader.
+        /// Cached 128-byte copy of the reader's dynamic RF parameters, read again by each select.
+        /// Only bytes from offset 3 on are overwritten, so the leading bytes keep the values read
+        /// from the reader.
         /// </summary>
         private byte[] _abyTmpRFParam;
         private ISCardManager _scard_manager;
@@ -219,6 +220,7 @@ namespace AldaTo
         {
             _reader_sn = reader_sn;
             _pcsc_reader_name = pcsc_reader_name;
+            _abyTmpRFParam = null;
 
             try
             {
