@@ -58,8 +58,8 @@ namespace CyroRel
 
 		public APDUScript(string fileName)
 		{
-			Regex rx = new Regex("[0-9a-fA-F]");
-			Regex rxResp = new Regex("[0-9a-fA-FxX]");
+			Regex rx = new Regex("^[0-9a-fA-F]+$");
+			Regex rxResp = new Regex("^[0-9a-fA-FxX]+$");
 				
 			using (StreamReader sr= new StreamReader(fileName))
 			{
@@ -85,8 +85,8 @@ namespace CyroRel
 								if (comment.Length>2)
 									comment=comment.Remove(comment.Length-2,2);
 
-								// IsMatch needs only one hex digit anywhere in the line, so "ZZ1"
-								// passes as a command.
+								// Every character of the line must be a hex digit, so "ZZ1" is
+								// refused.
 								if (!rx.IsMatch(line))
 									throw new ArgumentException ("The line is not an hexadecimal command");
 
@@ -94,8 +94,8 @@ namespace CyroRel
 							}
 							else
 							{
-								// A response may also hold x or X characters; one matching
-								// character anywhere is enough to pass.
+								// A response may also hold x or X characters, and nothing
+								// else.
 								if (!rxResp.IsMatch(line))
 									throw new ArgumentException ("The line is not an hexadecimal response");
 
@@ -119,9 +119,10 @@ namespace CyroRel
 					int pos1= fileName.LastIndexOfAny(new char[] {'\\', '/'})+1;
 					int pos2= fileName.LastIndexOf('.');
 					// The name is the text between the last backslash (or slash) and the last dot:
-					// "C:\\s\\test.apdu" gives pos1 3, pos2 7, name "test". A path with no dot, or
-					// a dot only before the last backslash, makes the length negative and
-					// Substring throws.
+					// "C:\\s\\test.apdu" gives pos1 3, pos2 7, name "test". A file name with no
+					// dot keeps the whole file name.
+					if (pos2<pos1)
+						pos2= fileName.Length;
 					m_name= fileName.Substring(pos1,pos2-pos1);
 				}
 				else
