@@ -60,12 +60,12 @@ namespace AldaTo
                 byte byValue);
         [DllImport("CyviraRdrControl.dll", EntryPoint = "RDR_ListReaders")]
         internal static extern int _RDR_ListReaders(
-                [MarshalAs(UnmanagedType.LPArray, SizeConst = 32 * 5)]
+                [MarshalAs(UnmanagedType.LPArray, SizeConst = CyviraRDR_Constant.MAX_SERIAL_NUMBER * CyviraRDR_Constant.MAX_DEVICES)]
                 byte[] lpSNList,
                 ref uint lpSNListSize);
         [DllImport("CyviraRdrControl.dll", EntryPoint = "RDR_OpenCommEx")]
         internal static extern int _RDR_OpenCommEx(
-                [MarshalAs(UnmanagedType.LPArray, SizeConst = 32)]
+                [MarshalAs(UnmanagedType.LPArray, SizeConst = CyviraRDR_Constant.MAX_SERIAL_NUMBER)]
                 byte[] lpSN);
         [DllImport("CyviraRdrControl.dll", EntryPoint = "RDR_SetContactNegotiationSpeed")]
         internal static extern int _RDR_SetContactNegotiationSpeed(
@@ -75,7 +75,7 @@ namespace AldaTo
         {
             int res = _RDR_OpenComm();
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace AldaTo
                 lpOutputBuffer, ref nBytesReturned);
 
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
 
             return lpOutputBuffer;
         }
@@ -112,7 +112,7 @@ namespace AldaTo
         {
             int res = _RDR_GetFirmwareVersion(ref byMajor, ref byMinor);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace AldaTo
 
             int res = _RDR_GetSerialNumber(lpSerialNumber);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
 
             return Encoding.ASCII.GetString(lpSerialNumber, 0, CyviraRDR_Constant.MAX_SERIAL_NUMBER);
         }
@@ -134,14 +134,14 @@ namespace AldaTo
         {
             int res = _RDR_SetRF(bActive);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         public static void RDR_StopPolling()
         {
             int res = _RDR_StopPolling();
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
 
@@ -149,7 +149,7 @@ namespace AldaTo
         {
             int res = _RDR_StartPolling();
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         public static byte[] RDR_GetStaticRFParams()
@@ -159,13 +159,13 @@ namespace AldaTo
 
             int res = _RDR_GetStaticRFParams(lpRFParams, ref dwRFParamsSize);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
 
             // The size check runs after the status check, so a short reply with a success status
             // still fails. The error code is the same for both get functions.
             if (dwRFParamsSize != 128)
                 throw new CyviraRDRException("Unexpected byte array size!", 
-                        -2146435052L);
+                        SCardException.SCARD_F_UNKNOWN_ERROR);
 
             return lpRFParams;
         }
@@ -174,7 +174,7 @@ namespace AldaTo
         {
             int res = _RDR_SetStaticRFParams(RFParams, (uint)RFParams.Length);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         /// <summary>
@@ -188,11 +188,11 @@ namespace AldaTo
 
             int res = _RDR_GetDynamicRFParams(lpRFParams, ref dwRFParamsSize);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
 
             if (dwRFParamsSize != 128)
                 throw new CyviraRDRException("Unexpected byte array size!", 
-                        -2146435052L);
+                        SCardException.SCARD_F_UNKNOWN_ERROR);
 
             return lpRFParams;
         }
@@ -201,7 +201,7 @@ namespace AldaTo
         {
             int res = _RDR_SetDynamicRFParams(RFParams, (uint)RFParams.Length);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace AldaTo
 
             int res = _RDR_ListReaders(lpSNList, ref findCount);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
 
             // shrink 32 * 5 to 32 * find count
             string[] snList = new string[findCount];
@@ -243,14 +243,14 @@ namespace AldaTo
 
             int res = _RDR_OpenCommEx(abySN);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
 
         public static void RDR_SetContactNegotiationSpeed(byte byFD)
         {
             int res = _RDR_SetContactNegotiationSpeed(byFD);
             if (res != CyviraRDR_Error.NoError)
-                throw new CyviraRDRException((long)res);
+                throw new CyviraRDRException(res);
         }
     }
 }

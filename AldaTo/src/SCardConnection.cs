@@ -42,7 +42,7 @@ namespace AldaTo
                     (uint)PreferredProtocols, phCard, pdwActiveProtocol);
                 if (m_nLastError != WinSCardError.NoError)
                 {
-                    throw new SCardException((long)m_nLastError);
+                    throw new SCardException(m_nLastError);
                 }
 
                 m_hCard = Marshal.ReadIntPtr(phCard);
@@ -70,7 +70,7 @@ namespace AldaTo
                 m_nLastError = WinSCardNative._SCardDisconnect(m_hCard, (uint)Disposition);
                 if (m_nLastError != WinSCardError.NoError)
                 {
-                    throw new SCardException((long)m_nLastError);
+                    throw new SCardException(m_nLastError);
                 }
                 // i.e. Status = Disconnected
                 m_connected = false;
@@ -93,7 +93,7 @@ namespace AldaTo
                         (uint)PreferredProtocols, (uint)Initialization, pdwActiveProtocol);
                     if (m_nLastError != WinSCardError.NoError)
                     {
-                        throw new SCardException((long)m_nLastError);
+                        throw new SCardException(m_nLastError);
                     }
 
                     m_nProtocol = (uint)Marshal.ReadInt32(pdwActiveProtocol);
@@ -127,7 +127,7 @@ namespace AldaTo
 
             if (m_nLastError != WinSCardError.NoError)
             {
-                throw new SCardException((long)m_nLastError);
+                throw new SCardException(m_nLastError);
             }
 
             State = (STATE)pdwState;
@@ -174,7 +174,7 @@ namespace AldaTo
 
             if (m_nLastError != WinSCardError.NoError)
             {
-                throw new SCardException((long)m_nLastError);
+                throw new SCardException(m_nLastError);
             }
 
             byte[] bArray = new byte[cbBufferLen];
@@ -208,7 +208,7 @@ namespace AldaTo
 
             if (m_nLastError != WinSCardError.NoError)
             {
-                throw new SCardException((long)m_nLastError);
+                throw new SCardException(m_nLastError);
             }
 
             byte[] bArray = new byte[pcbRecvLength];
@@ -233,7 +233,7 @@ namespace AldaTo
 
                 if (m_nLastError != WinSCardError.NoError)
                 {
-                    throw new SCardException((long)m_nLastError);
+                    throw new SCardException(m_nLastError);
                 }
 
                 // a not tx/rx command
@@ -259,7 +259,7 @@ namespace AldaTo
             m_nLastError = WinSCardNative._SCardBeginTransaction(m_hCard);
             if (m_nLastError != WinSCardError.NoError)
             {
-                throw new SCardException((long)m_nLastError);
+                throw new SCardException(m_nLastError);
             }
         }
 
@@ -271,7 +271,7 @@ namespace AldaTo
             m_nLastError = WinSCardNative._SCardEndTransaction(m_hCard, (uint)Disposition);
             if (m_nLastError != WinSCardError.NoError)
             {
-                throw new SCardException((long)m_nLastError);
+                throw new SCardException(m_nLastError);
             }
         }
 
