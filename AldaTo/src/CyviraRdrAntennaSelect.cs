@@ -67,7 +67,7 @@ namespace AldaTo
         /// </summary>
         private bool _switchAntenna(ANTENNA antenna)
         {
-            byte[] rf_params_ = new byte[0];
+            byte[] rf_params = new byte[0];
             bool sts = false;
             try
             {
@@ -76,12 +76,12 @@ namespace AldaTo
                     // Byte 7 of bySwitchCmd selects the antenna: 0x00 for front, 0x01 for back.
                     // The shared array is changed in place.
                     bySwitchCmd[7] = 0x00;
-                    rf_params_ = ba_params;
+                    rf_params = ba_params;
                 }
                 else if (antenna == ANTENNA.BACK)
                 {
                     bySwitchCmd[7] = 0x01;
-                    rf_params_ = d_sa_params;
+                    rf_params = d_sa_params;
                 }
 
                 byte[] res = CyviraRDRControl.RDR_SendCommand(111, 0, bySwitchCmd);
@@ -100,7 +100,7 @@ namespace AldaTo
                     }
 
                     int s = 3;
-                    foreach (byte p in rf_params_)
+                    foreach (byte p in rf_params)
                     {
                         _abyTmpRFParam[s] = p;
                         s++;
@@ -128,14 +128,13 @@ namespace AldaTo
             SCardConnection conn = null;
             try
             {
-                ISCardConnection conn2 = _scard_manager.CreateConnection(_pcsc_reader_name);
-                conn = conn2 as SCardConnection;
+                conn = _scard_manager.CreateConnection(_pcsc_reader_name);
                 conn.Connect(SHARE.Shared, PROTOCOL.T0orT1);
                 string[] readerName;
                 STATE state;
-                PROTOCOL protocol_;
-                byte[] atr = conn.GetStatus(out readerName, out state, out protocol_);
-                if ((atr.Length > 0))
+                PROTOCOL protocol;
+                byte[] atr = conn.GetStatus(out readerName, out state, out protocol);
+                if (atr.Length > 0)
                 {
                     sts = true;
                 }
