@@ -96,7 +96,7 @@ namespace AldaTo
         {
             // Stays null if the second listing call fails. In that case null is returned instead
             // of an exception.
-            string[] mszHandlers = null;
+            string[] readerNames = null;
 
             // variable to store the pcchReaders length
             uint pcchReaders = 0;
@@ -130,10 +130,10 @@ namespace AldaTo
                 if (m_nLastError == 0)
                 {
                     // if no error , make the split and sort array
-                    mszHandlers = Marshal.PtrToStringAnsi(mszReaders,(int)(pcchReaders-2)).Split(Convert.ToChar(0));
+                    readerNames = Marshal.PtrToStringAnsi(mszReaders,(int)(pcchReaders-2)).Split(Convert.ToChar(0));
                     // Sorted with the default string comparer, so callers get readers in a stable
                     // order rather than the order the service lists them.
-                    Array.Sort(mszHandlers);
+                    Array.Sort(readerNames);
                 }
             }catch
             {
@@ -145,7 +145,7 @@ namespace AldaTo
             }
 
             // return list readers
-            return mszHandlers;
+            return readerNames;
         }
 
         /// <summary>
