@@ -45,7 +45,7 @@ namespace AldaTo
                 m_nLastError = WinSCardNative._SCardEstablishContext((uint) dwScope,IntPtr.Zero, IntPtr.Zero, hContextPtr);
 
                 // On failure m_hContext keeps its earlier value and the new handle is not read.
-                if(m_nLastError != 0)
+                if(m_nLastError != WinSCardError.NoError)
                 {
                     // if is not 0 there is an error
                     throw new SCardException("SCardEstablishContext error: " + m_nLastError, m_nLastError);
@@ -79,7 +79,7 @@ namespace AldaTo
                 m_nLastError = WinSCardNative._SCardReleaseContext(m_hContext);
                 // On failure the handle is not cleared, so the same context can be released again
                 // later.
-                if (m_nLastError != 0)
+                if (m_nLastError != WinSCardError.NoError)
                 {
                     // if error is different of 0 , exit with error
                     throw new SCardException("SCardReleaseContext error: " + m_nLastError,m_nLastError);
@@ -109,7 +109,7 @@ namespace AldaTo
 
             // The first call passes a null buffer and only fills pcchReaders with the length
             // needed for the multi-string.
-            if (m_nLastError != 0)
+            if (m_nLastError != WinSCardError.NoError)
             {
                 // error call
                 throw new SCardException("SCardListReaders error: " + m_nLastError,m_nLastError);
@@ -127,7 +127,7 @@ namespace AldaTo
                 // Dropping the last two characters removes both terminators before splitting. For
                 // example, "A\0B\0\0" has length 5, reading 3 characters gives "A\0B", and the
                 // split gives ["A","B"].
-                if (m_nLastError == 0)
+                if (m_nLastError == WinSCardError.NoError)
                 {
                     // if no error , make the split and sort array
                     readerNames = Marshal.PtrToStringAnsi(mszReaders,(int)(pcchReaders-2)).Split(Convert.ToChar(0));
@@ -169,7 +169,7 @@ namespace AldaTo
             // that method throws as an SCardException.
             m_nLastError = WinSCardNative._SCardCancel(m_hContext);
 
-            if(m_nLastError != 0)
+            if(m_nLastError != WinSCardError.NoError)
             {
                 throw new SCardException("SCardCancel error: " + m_nLastError,m_nLastError);
             }
@@ -222,7 +222,7 @@ namespace AldaTo
 
                 // No readers available is not treated as an error. The states are still copied
                 // back and 0 is returned.
-                if(m_nLastError != 0 && m_nLastError != AldaTo.SCardException.SCARD_E_NO_READERS_AVAILABLE)
+                if(m_nLastError != WinSCardError.NoError && m_nLastError != AldaTo.SCardException.SCARD_E_NO_READERS_AVAILABLE)
                 {
                     // Check different of 0 or No readers available. Error 
                     throw new AldaTo.SCardException("SCardGetStatusChange error: " + m_nLastError,m_nLastError);
